@@ -35,37 +35,37 @@ namespace FasterStartup
 		{
 			ModSettingsManager.SetModDescription(
 				"Makes the game (and your mods) load faster at startup. All settings only "
-				+ "affect startup, so changes take effect the next time the game starts.", "com.modauthor.FasterStartup", "Faster Startup");
+				+ "affect startup, so changes take effect the next time the game starts.", FasterStartupPlugin.PluginGUID, "Faster Startup");
 
 			Sprite icon = LoadIcon(Path.Combine(pluginDirectory, "icon.png"));
 			// A missing or unreadable icon just leaves the default icon; registration goes on.
-			if (icon) ModSettingsManager.SetModIcon(icon, "com.modauthor.FasterStartup", "Faster Startup");
+			if (icon) ModSettingsManager.SetModIcon(icon, FasterStartupPlugin.PluginGUID, "Faster Startup");
 
 			ModSettingsManager.AddOption(new CheckBoxOption(unlockFrameRate,
-				new CheckBoxConfig { restartRequired = true }), "com.modauthor.FasterStartup", "Faster Startup");
+				new CheckBoxConfig { restartRequired = true }), FasterStartupPlugin.PluginGUID, "Faster Startup");
 
 			ModSettingsManager.AddOption(new IntSliderOption(loadingFrameRateLimit, new IntSliderConfig
 			{
 				min = 30, max = 500,
 				restartRequired = true,
 				checkIfDisabled = () => !unlockFrameRate.Value,
-			}), "com.modauthor.FasterStartup", "Faster Startup");
+			}), FasterStartupPlugin.PluginGUID, "Faster Startup");
 
 			ModSettingsManager.AddOption(new CheckBoxOption(changeLoadBudget,
-				new CheckBoxConfig { restartRequired = true }), "com.modauthor.FasterStartup", "Faster Startup");
+				new CheckBoxConfig { restartRequired = true }), FasterStartupPlugin.PluginGUID, "Faster Startup");
 			// Range 1 to 50 ms in whole steps, shown as for example "16 ms".
 			ModSettingsManager.AddOption(new StepSliderOption(loadBudgetMs, new StepSliderConfig
 			{
 				min = 1, max = 50, increment = 1, FormatString = "{0:0} ms",
 				restartRequired = true,
 				checkIfDisabled = () => !changeLoadBudget.Value,
-			}), "com.modauthor.FasterStartup", "Faster Startup");
+			}), FasterStartupPlugin.PluginGUID, "Faster Startup");
 
 			ModSettingsManager.AddOption(new CheckBoxOption(fastPostProcessingScan,
-				new CheckBoxConfig { restartRequired = true }), "com.modauthor.FasterStartup", "Faster Startup");
+				new CheckBoxConfig { restartRequired = true }), FasterStartupPlugin.PluginGUID, "Faster Startup");
 
 			ModSettingsManager.AddOption(new CheckBoxOption(writeStartupReport,
-				new CheckBoxConfig { restartRequired = true }), "com.modauthor.FasterStartup", "Faster Startup");
+				new CheckBoxConfig { restartRequired = true }), FasterStartupPlugin.PluginGUID, "Faster Startup");
 		}
 
 		private static Sprite LoadIcon(string path)
