@@ -70,32 +70,30 @@ namespace MonoMod.RuntimeDetour
 				return true;
 			}
 
-			List<Hook> chain = hooks[__originalMethod];
-			Run(__originalMethod, chain, chain.Count - 1, __instance, __args);
+			Run(__originalMethod, hooks[__originalMethod].Count - 1, __originalMethod.IsStatic ? __args : new[] { __instance }.Concat(__args).ToArray());
 			return false;
 		}
 
 		/// <summary>
-		/// Runs the hook at index with its orig, or the method's own body below the first hook.
+		/// Runs the hook at index with its orig, or below the first hook the method's own body. An instance method's
+		/// arguments start with the instance, as the handler's do.
 		/// </summary>
-		private static void Run(MethodBase method, List<Hook> chain, int index, object instance, object[] args)
+		private static void Run(MethodBase method, int index, object[] arguments)
 		{
 			if (index < 0)
 			{
 				runOriginal = true;
-				method.Invoke(instance, args);
+				method.Invoke(method.IsStatic ? null : arguments[0], arguments.Skip(method.IsStatic ? 0 : 1).ToArray());
 				return;
 			}
 
-			Hook hook = chain[index];
-			IEnumerable<object> self = method.IsStatic ? new object[0] : new[] { instance };
-			hook.to.Invoke(hook.target, new object[] { hook.orig }.Concat(self).Concat(args).ToArray());
+			Hook hook = hooks[method][index];
+			hook.to.Invoke(hook.target, new object[] { hook.orig }.Concat(arguments).ToArray());
 		}
 
-		private object RunBelow(object[] origArgs)
+		private object RunBelow(object[] arguments)
 		{
-			List<Hook> chain = hooks[from];
-			Run(from, chain, chain.IndexOf(this) - 1, from.IsStatic ? null : origArgs[0], origArgs.Skip(from.IsStatic ? 0 : 1).ToArray());
+			Run(from, hooks[from].IndexOf(this) - 1, arguments);
 			return null;
 		}
 
