@@ -44,8 +44,6 @@ namespace BepInEx
 
 	public class PluginInfo
 	{
-		public BepInPlugin Metadata { get; internal set; }
-
 		public string Location { get; internal set; }
 
 		public BaseUnityPlugin Instance { get; internal set; }
@@ -99,7 +97,7 @@ namespace BepInEx.Bootstrap
 			foreach (Type type in pluginTypes)
 			{
 				BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-				PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = type.Assembly.Location };
+				PluginInfos[metadata.GUID] = new PluginInfo { Location = type.Assembly.Location };
 				Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
 				new GameObject(metadata.Name).AddComponent(type);
 			}

@@ -34,7 +34,7 @@ namespace MonoMod.Cil
 
 		internal ILContext(MethodBase method, IEnumerable<CodeInstruction> instructions)
 		{
-			Method = module.ImportReference(method);
+			Method = Import(method);
 			Code = instructions.ToList();
 			Instrs = Code.Select(ToCecil).ToList();
 		}
@@ -75,7 +75,7 @@ namespace MonoMod.Cil
 		{
 			for (int i = index + (searchFromNext ? 1 : 0); i + predicates.Length <= context.Instrs.Count; i++)
 			{
-				if (predicates.Select((predicate, j) => (predicate, j)).All(p => p.predicate(context.Instrs[i + p.j])))
+				if (Enumerable.Range(0, predicates.Length).All(j => predicates[j](context.Instrs[i + j])))
 				{
 					index = i;
 					searchFromNext = true;

@@ -91,16 +91,15 @@ namespace MonoMod.RuntimeDetour
 			hook.to.Invoke(hook.target, new object[] { hook.orig }.Concat(arguments).ToArray());
 		}
 
-		private object RunBelow(object[] arguments)
+		private void RunBelow(object[] arguments)
 		{
 			Run(from, hooks[from].IndexOf(this) - 1, arguments);
-			return null;
 		}
 
 		/// <summary>
 		/// Makes a delegate of the handler's orig type that hands its arguments to call.
 		/// </summary>
-		private static Delegate MakeOrig(Type delegateType, Func<object[], object> call)
+		private static Delegate MakeOrig(Type delegateType, Action<object[]> call)
 		{
 			ParameterExpression[] parameters = delegateType.GetMethod("Invoke").GetParameters()
 				.Select(p => Expression.Parameter(p.ParameterType)).ToArray();
