@@ -45,7 +45,7 @@ namespace FasterStartup.Tests
 			Assert.Contains("[Info   :        BepInEx] Loading [FasterStartup 1.0.1]", first.Report);
 			Assert.Contains("[Message:        BepInEx] Chainloader startup complete", first.Report);
 			Assert.Matches(@"Plugin load times \(Awake\), slowest first:\r?\n(\s+\d+\.\d\ds  .+\r?\n)*\s+\d+\.\d\ds  FasterStartup 1\.0\.1", first.Report);
-			Assert.Matches(@"until scene 'title' active\r?\n\s+\d+\.\d\ds\s+\d+\.\d\ds  until main menu ready\r?\n\r?\n", first.Report);
+			Assert.Matches(@"until scene 'title' active\r?\n\s+\d+\.\d\ds\s+\d+\.\d\ds  until main menu ready\r?\n\s+\d+\.\d\ds\s+\d+\.\d\ds  until the first frame of the main menu\r?\n\r?\n", first.Report);
 			Assert.Single(Regex.Matches(first.Output, @"Startup took \d+\.\d\ds: .*Full report: .*FasterStartup_Report\.txt"));
 		}
 

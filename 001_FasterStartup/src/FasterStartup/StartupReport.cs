@@ -190,11 +190,12 @@ namespace FasterStartup
 				if (e.source == "FasterStartup" && e.message.StartsWith(StagePrefix, StringComparison.Ordinal))
 				{
 					// Each span is named after the marker that ends it; time after the last marker
-					// up to endMs isn't reported.
+					// runs up to endMs, the first frame of the main menu.
 					result.Add(new Span { name = "until " + e.message.Substring(StagePrefix.Length), startMs = start, durationMs = e.timeMs - start });
 					start = e.timeMs;
 				}
 			}
+			if (endMs > start) result.Add(new Span { name = "until the first frame of the main menu", startMs = start, durationMs = endMs - start });
 			return result;
 		}
 
