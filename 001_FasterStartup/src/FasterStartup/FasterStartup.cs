@@ -25,7 +25,7 @@ using Mono.Cecil.Cil;
 namespace FasterStartup
 {
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RiskOfOptionsCompat.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
     public class FasterStartupPlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "com.elevated.FasterStartup";
@@ -77,7 +77,7 @@ namespace FasterStartup
 
             // Risk of Options is a soft dependency; its types are only touched when the plugin is
             // actually loaded.
-            if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+            if (Chainloader.PluginInfos.ContainsKey(RiskOfOptionsCompat.PluginGUID))
             {
                 RiskOfOptionsCompat.Init(
                     Path.GetDirectoryName(Info.Location),

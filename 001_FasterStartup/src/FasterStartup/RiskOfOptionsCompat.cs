@@ -46,7 +46,7 @@ namespace FasterStartup
 
 			ModSettingsManager.AddOption(new IntSliderOption(loadingFrameRateLimit, new IntSliderConfig
 			{
-				min = 30, max = 500,
+				min = 30, max = FramePacing.MaxLoadingFrameRate,
 				restartRequired = true,
 				checkIfDisabled = () => !unlockFrameRate.Value,
 			}), FasterStartupPlugin.PluginGUID, "Faster Startup");
