@@ -507,9 +507,9 @@ namespace FasterStartup
 
         private static IEnumerable<MethodBase> FindBepInExPackSystemInitializer()
         {
-            Assembly hook = AppDomain.CurrentDomain.GetAssemblies()
+            Assembly bepInExPack = AppDomain.CurrentDomain.GetAssemblies()
                 .FirstOrDefault(a => a.GetName().Name == "RoR2BepInExPack");
-            Type fix = hook?.GetType("RoR2BepInExPack.VanillaFixes.FixSystemInitializer");
+            Type fix = bepInExPack?.GetType("RoR2BepInExPack.VanillaFixes.FixSystemInitializer");
             if (fix == null)
             {
                 yield break;

@@ -54,7 +54,7 @@ namespace FasterStartup
 			if (entries.Count == 0) return;
 
 			// The last entry is taken as the first frame of the main menu; every total ends there.
-			double frameOne = entries[entries.Count - 1].timeMs;
+			double mainMenuMs = entries[entries.Count - 1].timeMs;
 			double first = entries[0].timeMs;
 			// Missing chainloader markers fall back so that spans come out as zero, never
 			// negative: with no start, the preloader span is 0; with no end, the plugins span is
@@ -63,19 +63,19 @@ namespace FasterStartup
 			double chainloaderEnd = FindTime(entries, "BepInEx", "Chainloader startup complete") ?? chainloader;
 
 			List<Span> plugins = PluginSpans(entries, chainloaderEnd);
-			List<Span> stages = StageSpans(entries, chainloaderEnd, frameOne);
+			List<Span> stages = StageSpans(entries, chainloaderEnd, mainMenuMs);
 
 			StringBuilder sb = new StringBuilder();
 			sb.AppendLine($"FasterStartup startup report ({DateTime.Now:yyyy-MM-dd HH:mm:ss})");
 			sb.AppendLine(settingsSummary);
 			sb.AppendLine();
-			sb.AppendLine("Game start -> main menu:     " + Seconds(frameOne));
+			sb.AppendLine("Game start -> main menu:     " + Seconds(mainMenuMs));
 			sb.AppendLine("  Engine start:              " + Seconds(first));
 			sb.AppendLine("  Preloader (patchers):      " + Seconds(chainloader - first));
 			sb.AppendLine("  Plugins (chainloader):     " + Seconds(chainloaderEnd - chainloader));
-			sb.AppendLine("  Game loading:              " + Seconds(frameOne - chainloaderEnd));
+			sb.AppendLine("  Game loading:              " + Seconds(mainMenuMs - chainloaderEnd));
 			// Example: 12 000 ms of game loading over 600 frames gives "avg 20.0 ms".
-			if (loadingFrames > 0) sb.AppendLine($"  Frames during game loading: {loadingFrames} (avg {(frameOne - chainloaderEnd) / loadingFrames:0.0} ms)");
+			if (loadingFrames > 0) sb.AppendLine($"  Frames during game loading: {loadingFrames} (avg {(mainMenuMs - chainloaderEnd) / loadingFrames:0.0} ms)");
 			sb.AppendLine();
 
 			sb.AppendLine("Game loading stages:");
@@ -116,9 +116,9 @@ namespace FasterStartup
 			File.WriteAllText(ReportPath, sb.ToString());
 
 			IEnumerable<string> top3 = plugins.OrderByDescending(p => p.durationMs).Take(3).Select(p => p.name + " " + Seconds(p.durationMs));
-			FasterStartupPlugin.Log.LogMessage("Startup took " + Seconds(frameOne)
+			FasterStartupPlugin.Log.LogMessage("Startup took " + Seconds(mainMenuMs)
 				+ ": engine " + Seconds(first) + ", preloader " + Seconds(chainloader - first)
-				+ ", plugins " + Seconds(chainloaderEnd - chainloader) + ", game loading " + Seconds(frameOne - chainloaderEnd)
+				+ ", plugins " + Seconds(chainloaderEnd - chainloader) + ", game loading " + Seconds(mainMenuMs - chainloaderEnd)
 				+ ". Slowest plugins: " + string.Join(", ", top3) + ". Full report: " + ReportPath);
 		}
 
@@ -145,7 +145,7 @@ namespace FasterStartup
 		{
 			List<Span> result = new List<Span>();
 			Span current = new Span();
-			bool any = false;
+			bool spanOpen = false;
 			foreach (TimelineEntry e in entries)
 			{
 				// Entries after the chainloader finished can't belong to a plugin.
@@ -154,21 +154,21 @@ namespace FasterStartup
 				bool loading = e.message.StartsWith("Loading [", StringComparison.Ordinal);
 				// The TS Manifest and completion messages end a plugin's span without starting a
 				// new one.
-				if (any && (loading || e.message.StartsWith("TS Manifest", StringComparison.Ordinal) || e.message.StartsWith("Chainloader startup complete", StringComparison.Ordinal)))
+				if (spanOpen && (loading || e.message.StartsWith("TS Manifest", StringComparison.Ordinal) || e.message.StartsWith("Chainloader startup complete", StringComparison.Ordinal)))
 				{
 					current.durationMs = e.timeMs - current.startMs;
 					result.Add(current);
-					any = false;
+					spanOpen = false;
 				}
 				if (loading)
 				{
 					// "Loading [Foo 1.0]" gives the name "Foo 1.0".
 					string name = e.message.Substring("Loading [".Length).TrimEnd(']');
 					current = new Span { name = name, startMs = e.timeMs };
-					any = true;
+					spanOpen = true;
 				}
 			}
-			if (any)
+			if (spanOpen)
 			{
 				// A plugin still open when the entries run out is closed at the chainloader's end.
 				current.durationMs = chainloaderEnd - current.startMs;
