@@ -105,13 +105,12 @@ namespace FasterStartup.Patcher
 
             lock (entriesLock)
             {
-                var currentEntries = entries;
-                if (currentEntries == null)
+                if (entries == null)
                 {
                     return;
                 }
 
-                currentEntries.Add(entry);
+                entries.Add(entry);
             }
         }
 

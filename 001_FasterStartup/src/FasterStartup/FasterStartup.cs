@@ -185,7 +185,7 @@ namespace FasterStartup
             }
         }
 
-        private static void OnContentPacksAssigned(HG.ReadOnlyArray<ReadOnlyContentPack> contentPacks)
+        private static void OnContentPacksAssigned(ReadOnlyArray<ReadOnlyContentPack> contentPacks)
         {
             Stage($"content packs loaded ({contentPacks.Length} packs)");
         }
@@ -519,7 +519,7 @@ namespace FasterStartup
             {
                 // Only iterator state machines are patched; other nested types of the fix class
                 // have no frame budget loop.
-                if (!typeof(System.Collections.IEnumerator).IsAssignableFrom(nested))
+                if (!typeof(IEnumerator).IsAssignableFrom(nested))
                 {
                     continue;
                 }

@@ -34,13 +34,13 @@ namespace FasterStartup
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static bool IsTimelineRunning()
 		{
-			return FasterStartup.Patcher.StartupTimeline.IsRunning;
+			return StartupTimeline.IsRunning;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static double NowMs()
 		{
-			return FasterStartup.Patcher.StartupTimeline.NowMs;
+			return StartupTimeline.NowMs;
 		}
 
 		/// <summary>
